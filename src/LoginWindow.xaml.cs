@@ -64,9 +64,13 @@ public partial class LoginWindow : Window
                 // Prefers the email echoed back by the server and falls back to what the user
                 // typed.
                 StatusText.Text = string.Format(Strings.Login_VerifyFormat, result.Email ?? email);
-                // Only the mode flips here; the title, lede, button and toggle text are not
-                // updated the way OnToggleMode does.
+                // Back to sign-in mode, with the title, lede, button and toggle text switched
+                // the way OnToggleMode does.
                 _mode = "login";
+                Title = Strings.Login_WindowTitle_SignIn;
+                Lede.Text = Strings.Login_Lede_SignIn;
+                SubmitButton.Content = Strings.Login_Btn_SignIn;
+                ToggleRun.Text = Strings.Login_Toggle_ToRegister;
                 ClearError();
                 // Returning still runs the finally block, which keeps this notice because
                 // SetBusy(false) leaves StatusText alone when not succeeded.

@@ -48,19 +48,20 @@ public sealed class ApiClient : IDisposable
 
     /// <summary>Cookie container is shared between all inner HttpClients so the
     /// session token from /login is sent on /transcribe too.</summary>
-    public ApiClient()
+    /// <param name="baseUrl">The backend's address (<see cref="AppSettings.ApiBaseUrl"/>).</param>
+    public ApiClient(string baseUrl)
     {
         // One container passed to all three handlers: the session cookie set by /login on
         // _httpQuick is then sent on _http and _httpUpload too.
         Cookies = new CookieContainer();
-        _http = BuildClient(TimeSpan.FromSeconds(60), Cookies);
-        _httpQuick = BuildClient(TimeSpan.FromSeconds(15), Cookies);
+        _http = BuildClient(baseUrl, TimeSpan.FromSeconds(60), Cookies);
+        _httpQuick = BuildClient(baseUrl, TimeSpan.FromSeconds(15), Cookies);
         // Infinite Timeout is needed because TranscribeOnceAsync sets each attempt's deadline
         // itself, and it can exceed 60 s for large clips.
-        _httpUpload = BuildClient(Timeout.InfiniteTimeSpan, Cookies);
+        _httpUpload = BuildClient(baseUrl, Timeout.InfiniteTimeSpan, Cookies);
     }
 
-    private static HttpClient BuildClient(TimeSpan timeout, CookieContainer cookies)
+    private static HttpClient BuildClient(string baseUrl, TimeSpan timeout, CookieContainer cookies)
     {
         var handler = new HttpClientHandler
         {
@@ -70,7 +71,7 @@ public sealed class ApiClient : IDisposable
         };
         var client = new HttpClient(handler)
         {
-            BaseAddress = new Uri("https://elsanix.melnomex.com"),
+            BaseAddress = new Uri(baseUrl),
             Timeout = timeout,
         };
         client.DefaultRequestHeaders.UserAgent.ParseAdd(AppConfig.UserAgent);

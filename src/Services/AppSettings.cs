@@ -58,16 +58,19 @@ public sealed class AppSettings
     public double OverlayTop { get; set; } = double.NaN;
 
     [JsonConverter(typeof(JsonStringEnumConverter))]
-    public InjectMode InjectMode { get; set; } = InjectMode.Auto;
+    public InjectMode InjectMode { get; set; } = InjectMode.Clipboard;
     public bool UseVkForLetters { get; set; }
     public bool AllowClipboardFallback { get; set; }
     public bool RestartReopenSettings { get; set; }
     public bool KeepMicWarm { get; set; }
 
     [JsonConverter(typeof(JsonStringEnumConverter))]
-    public AudioQuality AudioQuality { get; set; } = AudioQuality.Normal;
+    public AudioQuality AudioQuality { get; set; } = AudioQuality.Standard;
     public double TtsRate { get; set; } = 1.0;
     public int TypeClipboardDelaySec { get; set; }
+
+    /// <summary>The backend's address.</summary>
+    public string ApiBaseUrl { get; set; } = AppConfig.BaseUrl;
 
     /// <summary>The update-check feed.</summary>
     public string UpdateFeedUrl { get; set; } =

@@ -526,12 +526,12 @@ public sealed class DictationController
     private async Task ApplyCommandResult(ApiClient.CommandResult r, bool caretPreserved,
                                           bool outboundHadFrozenBelow = false)
     {
-        // When the outbound buffer carried the email-quote markers, the result is always
-        // inserted at the cursor, whatever output the server returned.
+        // When the outbound buffer carried the email-quote markers, the result is inserted at
+        // the cursor, unless the server asked for a copy only ("clipboard"), which stays.
         string effectiveOutput = r.Output;
         // Any other output, including null, is overridden when markers were sent, because
         // replacing the whole field would also overwrite the quoted part.
-        if (outboundHadFrozenBelow && r.Output != "insert_at_cursor")
+        if (outboundHadFrozenBelow && r.Output != "insert_at_cursor" && r.Output != "clipboard")
         {
             Log.Information("Command: client-side override - outbound had FROZEN-BELOW marker, forcing output=insert_at_cursor (server returned {Original} for action={Action}, src={Src})",
                 r.Output ?? "null", r.Action, r.SourceName);
@@ -761,7 +761,7 @@ public sealed class DictationController
 
     // Routes a text injection through the user's chosen mode:
     //   ByApp      -- resolves to TypedKeys when the foreground app is on the typed-keys
-    //                 list, otherwise to Auto.
+    //                 list, otherwise to Clipboard.
     //   TypedKeys  -- Unicode keystrokes; UseVkForLetters is passed through.
     //   any other  -- paste, with the requested pre-paste selection.
     private Task<bool> InjectAsync(string text,
@@ -775,7 +775,7 @@ public sealed class DictationController
             // whichever app has focus when the text arrives.
             bool isEditor = _typedKeysApps.ForegroundMatches();
             string fgProc = TypedKeysAppList.ForegroundProcessNameForLog();
-            mode = isEditor ? InjectMode.TypedKeys : InjectMode.Auto;
+            mode = isEditor ? InjectMode.TypedKeys : InjectMode.Clipboard;
             Log.Information("InjectAsync: ByApp → {Resolved} (foreground={Fg} {Reason})",
                 mode, fgProc, isEditor ? "matched" : "no match");
         }

@@ -54,7 +54,8 @@ public enum DockAnchor
     Top,
     Bottom,
     Left,
-    Right
+    Right,
+    BottomRight
 }
 
 public enum DockTheme
@@ -90,7 +91,8 @@ public enum AppTheme
     /// <summary>Follow the OS theme (dark/light).</summary>
     System,
     Light,
-    Dark
+    Dark,
+    Gray
 }
 
 /// <summary>

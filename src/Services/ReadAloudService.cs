@@ -285,9 +285,8 @@ public sealed class ReadAloudService : IDisposable
     public void Dispose()
     {
         if (_disposed) return;
-        // Set before Stop(), yet Stop() returns early when _disposed is true, so this call does
-        // not release the player.
-        _disposed = true;
+        // Stop() runs before the flag is set, since it returns early once _disposed is true.
         Stop();
+        _disposed = true;
     }
 }

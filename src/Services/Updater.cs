@@ -14,7 +14,7 @@ namespace ElsaNix.Windows.Services;
 ///
 /// Flow when an update is installed:
 ///   1. Download the file to %TEMP%\ElsaNix\
-///   2. Check the PE header and verify SHA-256 — refuse on mismatch
+///   2. Check the PE header (not for an .msi) and verify SHA-256 — refuse on mismatch
 ///   3. Installer downloads are launched directly; otherwise:
 ///   4. Rename current ElsaNix.exe → ElsaNix.exe.old
 ///   5. Move the new exe into the original path
@@ -151,8 +151,10 @@ public sealed class Updater
             }
 
             // Sanity: the first bytes of an .exe are the 'MZ' header. Crude but
-            // catches truncated downloads and non-executable payloads.
-            if (!LooksLikePeExecutable(dest))
+            // catches truncated downloads and non-executable payloads. An .msi is
+            // not a PE file, so it is left to the SHA-256 check alone.
+            bool isMsi = pathExt.Equals(".msi", StringComparison.OrdinalIgnoreCase);
+            if (!isMsi && !LooksLikePeExecutable(dest))
             {
                 Serilog.Log.Warning("Updater: downloaded {Dest} is not a PE executable, aborting",
                     dest);
