@@ -542,7 +542,7 @@ public partial class WorkspaceWindow : Window, IWorkspaceContext
 
     // MARK: File intake (drop / paste / external request)
 
-    private static bool IsAudioFile(string path)
+    internal static bool IsAudioFile(string path)
     {
         if (string.IsNullOrEmpty(path)) return false;
         try
@@ -555,7 +555,7 @@ public partial class WorkspaceWindow : Window, IWorkspaceContext
         catch { return false; }
     }
 
-    private static bool IsDocumentFile(string path)
+    internal static bool IsDocumentFile(string path)
     {
         if (string.IsNullOrEmpty(path)) return false;
         try

@@ -409,6 +409,9 @@ public static class Strings
     /// </summary>
     public static string Notify_UpdateAvailable_Title => Get("Notify_UpdateAvailable_Title");
     public static string Notify_UpdateAvailable_BodyFormat => Get("Notify_UpdateAvailable_BodyFormat");
+    public static string Notify_Startup_BlockedByUser => Get("Notify_Startup_BlockedByUser");
+    public static string Notify_Startup_BlockedByPolicy => Get("Notify_Startup_BlockedByPolicy");
+    public static string Notify_Startup_Failed => Get("Notify_Startup_Failed");
     public static string Notify_ClipboardEmpty_Title => Get("Notify_ClipboardEmpty_Title");
     public static string Notify_ClipboardEmpty_Body => Get("Notify_ClipboardEmpty_Body");
     public static string Notify_ClipboardEmpty_BodyVoice => Get("Notify_ClipboardEmpty_BodyVoice");

@@ -670,7 +670,7 @@ public sealed class DictationController
                         r.Action, effectiveOutput, effectiveOutput != r.Output ? " (client-override from " + r.Output + ")" : "", r.SourceName, r.Text.Length);
     }
 
-    private async Task RunTypeClipboardDelayed(int delaySec)
+    public async Task RunTypeClipboardDelayed(int delaySec)
     {
         var text = await _injector.ReadOrRememberedClipboardTextAsync();
         if (string.IsNullOrEmpty(text))
