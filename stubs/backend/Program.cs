@@ -1,0 +1,2 @@
+// Stand-in for the hosted ElsaNix backend: see Backend.cs.
+ElsaNix.Backend.Backend.Build(args).Run();
