@@ -1,3 +1,4 @@
+using ElsaNix.Windows.Resources;
 using ElsaNix.Windows.Services;
 using Xunit;
 
@@ -49,5 +50,26 @@ public class ServiceTests
         Assert.Equal(1, prompts);
         Assert.Equal(0, changes);
         Assert.False(recorder.IsRecording);
+    }
+
+    [Fact]
+    public void ForegroundLookupsThatFailGiveFalseOrAQuestionMark()
+    {
+        // No Win32 here: every lookup fails, and none may throw into a gesture.
+        Assert.False(TypedKeysAppList.IsTerminalForeground());
+        Assert.False(new TypedKeysAppList().ForegroundMatches());
+        Assert.Equal("?", TypedKeysAppList.ForegroundProcessNameForLog());
+    }
+
+    [Fact]
+    public void StringsComeFromTheResourceAndFormatStringsTakeTheirArguments()
+    {
+        Assert.Equal("ElsaNix", Strings.Notify_AppName);
+        foreach (var property in typeof(Strings).GetProperties().Where(p => p.Name.EndsWith("Format")))
+        {
+            var value = (string)property.GetValue(null)!;
+            if (value == property.Name) continue; // a key nothing reads has no value
+            Assert.Contains("@@", string.Format(value, "@@", "@@"));
+        }
     }
 }
