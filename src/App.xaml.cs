@@ -309,7 +309,7 @@ public partial class App : Application
             case HotkeyAction.Dictate: ToggleGesture(GestureKind.Dictate, binding.Vk); break;
             case HotkeyAction.Command: ToggleGesture(GestureKind.Command, binding.Vk); break;
             case HotkeyAction.Workspace: _ = ToggleWorkspaceAsync(); break;
-            case HotkeyAction.TypeClipboard: _ = _controller.RunTypeClipboardDelayed(_settings.TypeClipboardDelaySec); break;
+            case HotkeyAction.TypeClipboard: _ = TypeClipboardAsync(binding.Vk); break;
             case HotkeyAction.ReadClipboard: _ = ReadAloudAsync(ReadAloudService.Source.Clipboard); break;
             case HotkeyAction.ReadField: _ = ReadAloudAsync(ReadAloudService.Source.Field); break;
         }
@@ -329,6 +329,15 @@ public partial class App : Application
             if ((DateTime.UtcNow - pressedAt).TotalMilliseconds >= AppConfig.HoldVsTapMs) _controller.End(kind);
         };
         poll.Start();
+    }
+
+    /// Typing starts once the chord is let go (2 s at most), so held modifiers can't turn the
+    /// typed keys into shortcuts.
+    private async Task TypeClipboardAsync(int vk)
+    {
+        int[] chord = { vk, 0x10, 0x11, 0x12, 0x5B, 0x5C }; // the key, Shift, Ctrl, Alt, both Win keys
+        for (int i = 0; i < 100 && chord.Any(GlobalHotkeys.IsKeyDown); i++) await Task.Delay(20);
+        await _controller.RunTypeClipboardDelayed(_settings.TypeClipboardDelaySec);
     }
 
     private async Task ToggleWorkspaceAsync()
