@@ -84,19 +84,19 @@ public static class Backend
         else if (ctx.Request.HasFormContentType)
             form = await ctx.Request.ReadFormAsync();
         string baseUrl = $"{ctx.Request.Scheme}://{ctx.Request.Host}";
+        string email = Str(json, "email").Trim();
 
         lock (store.Gate)
         {
             switch (action)
             {
-                case "register": return Register(store, Str(json, "email").Trim(), Str(json, "password"), baseUrl);
-                case "login": return Login(ctx, store, Str(json, "email").Trim(), Str(json, "password"));
+                case "register": return Register(store, email, Str(json, "password"), baseUrl);
+                case "login": return Login(ctx, store, email, Str(json, "password"));
                 case "request_password_reset":
-                    if (store.Accounts.ContainsKey(Str(json, "email").Trim()))
-                        store.SendLink(Str(json, "email").Trim(), "reset", baseUrl, "/reset");
+                    if (store.Accounts.ContainsKey(email)) store.SendLink(email, "reset", baseUrl, "/reset");
                     return Ok();
                 case "resend_verification":
-                    if (store.Accounts.TryGetValue(Str(json, "email").Trim(), out var unverified) && !unverified.Verified)
+                    if (store.Accounts.TryGetValue(email, out var unverified) && !unverified.Verified)
                         store.SendLink(unverified.Email, "verify", baseUrl, "/verify");
                     return Ok();
                 case "mobile_exchange":
