@@ -352,8 +352,14 @@ public partial class App : Application
         _workspace.BringToFrontAndFocus();
     }
 
+    /// A press while the same source is being read stops it; the other source switches over.
     private async Task ReadAloudAsync(ReadAloudService.Source source)
     {
+        if (_readAloud.IsSpeaking && _readAloud.LastSource == source)
+        {
+            _readAloud.Stop();
+            return;
+        }
         bool clipboard = source == ReadAloudService.Source.Clipboard;
         string? text;
         if (clipboard) text = await _injector.ReadOrRememberedClipboardTextAsync();

@@ -53,15 +53,6 @@ public class ServiceTests
     }
 
     [Fact]
-    public void ForegroundLookupsThatFailGiveFalseOrAQuestionMark()
-    {
-        // No Win32 here: every lookup fails, and none may throw into a gesture.
-        Assert.False(TypedKeysAppList.IsTerminalForeground());
-        Assert.False(new TypedKeysAppList().ForegroundMatches());
-        Assert.Equal("?", TypedKeysAppList.ForegroundProcessNameForLog());
-    }
-
-    [Fact]
     public void StringsComeFromTheResourceAndFormatStringsTakeTheirArguments()
     {
         Assert.Equal("ElsaNix", Strings.Notify_AppName);

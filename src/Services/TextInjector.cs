@@ -70,12 +70,18 @@ public sealed class TextInjector
                 var text = (TextPattern)tp;
                 var document = text.DocumentRange;
                 var buffer = document.GetText(-1);
-                var selections = text.GetSelection();
-                if (selections.Length == 0) return new Captured(buffer, "", "", true, null);
-                // The caret offset is the length of the text before the selection's start.
-                var before = document.Clone();
-                before.MoveEndpointByRange(TextPatternRangeEndpoint.End, selections[0], TextPatternRangeEndpoint.Start);
-                return new Captured(buffer, selections[0].GetText(-1), "", true, before.GetText(-1).Length);
+                try
+                {
+                    var selections = text.GetSelection();
+                    if (selections.Length == 0) return new Captured(buffer, "", "", true, null);
+                    return new Captured(buffer, selections[0].GetText(-1), "", true, OffsetOf(document, selections[0]));
+                }
+                catch (Exception ex)
+                {
+                    // The field's text stays; only the caret is unknown.
+                    Log.Debug(ex, "TextInjector: UI Automation selection read failed");
+                    return new Captured(buffer, "", "", true, null);
+                }
             }
             if (element.TryGetCurrentPattern(ValuePattern.Pattern, out var vp))
                 return new Captured(((ValuePattern)vp).Current.Value ?? "", "", "", true, null);
@@ -85,6 +91,14 @@ public sealed class TextInjector
             Log.Debug(ex, "TextInjector: UI Automation read failed");
         }
         return null;
+    }
+
+    /// <summary>The caret offset: the length of the text before the range's start.</summary>
+    private static int OffsetOf(TextPatternRange document, TextPatternRange range)
+    {
+        var before = document.Clone();
+        before.MoveEndpointByRange(TextPatternRangeEndpoint.End, range, TextPatternRangeEndpoint.Start);
+        return before.GetText(-1).Length;
     }
 
     /// <summary>
@@ -163,15 +177,21 @@ public sealed class TextInjector
         if (!await SetClipboardAsync(text, "result")) Log.Warning("TextInjector: result copy failed");
     }
 
-    /// <summary>Selects from the start of the focused field to where its email quote starts.</summary>
+    /// <summary>
+    /// Selects from the start of the focused field to where the email quote at or below its
+    /// caret starts: the draft that <see cref="EmailQuoteProtection.ComposeMarkedBuffer"/> marks.
+    /// </summary>
     public Task<bool> TrySelectAboveEmailQuoteAsync() => Task.Run(() =>
     {
         try
         {
             var element = AutomationElement.FocusedElement;
             if (element == null || !element.TryGetCurrentPattern(TextPattern.Pattern, out var tp)) return false;
-            var document = ((TextPattern)tp).DocumentRange;
-            int quote = EmailQuoteProtection.FindQuoteStart(document.GetText(-1), 0);
+            var text = (TextPattern)tp;
+            var document = text.DocumentRange;
+            var selections = text.GetSelection();
+            int caret = selections.Length == 0 ? 0 : OffsetOf(document, selections[0]);
+            int quote = EmailQuoteProtection.FindQuoteStart(document.GetText(-1), caret);
             if (quote < 0) return false;
             var above = document.Clone();
             above.MoveEndpointByRange(TextPatternRangeEndpoint.End, above, TextPatternRangeEndpoint.Start);
