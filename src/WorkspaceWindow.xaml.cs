@@ -79,7 +79,8 @@ public partial class WorkspaceWindow : Window, IWorkspaceContext
             // path — leaving it stale "true". So check the *actual* foreground window instead.
             try
             {
-                var h = new WindowInteropHelper(this).Handle;
+                // The handle is read on the UI thread, since callers may be off it.
+                var h = Dispatcher.Invoke(() => new WindowInteropHelper(this).Handle);
                 // Before the first Show there is no HWND, so the foreground comparison cannot be
                 // made yet.
                 if (h == IntPtr.Zero) return _active; // no HWND yet — fallback

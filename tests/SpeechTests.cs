@@ -130,6 +130,21 @@ public class SpeechTests
     }
 
     [Fact]
+    public async Task ExtractDocumentPastTheClientTimeoutGivesAFailedResult()
+    {
+        using var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        using var api = new ApiClient($"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}");
+        var http = (HttpClient)typeof(ApiClient).GetField("_http", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(api)!;
+        http.Timeout = TimeSpan.FromMilliseconds(300);
+
+        var result = await api.ExtractDocumentAsync(Encoding.UTF8.GetBytes("notes"), "text/plain", "notes.txt");
+
+        Assert.False(result.Ok);
+        Assert.Equal(-1, result.ErrorCode);
+    }
+
+    [Fact]
     public async Task TtsGivesAudioForAServerEngineAndNullForTheLocalOne()
     {
         var (api, _) = await _backend.SignedInAsync();

@@ -340,7 +340,7 @@ public sealed class ApiClient : IDisposable
             var err = GetString(root, "error") ?? $"HTTP {code}";
             return new ExtractDocumentResult(false, "", false, null, null, err, code);
         }
-        catch (OperationCanceledException) { throw; }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch (Exception ex)
         {
             Log.Warning(ex, "ApiClient.extract_document failed");

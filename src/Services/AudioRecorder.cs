@@ -145,7 +145,9 @@ public sealed class AudioRecorder : IDisposable
         };
         device.DataAvailable += OnDataAvailable;
         device.RecordingStopped += OnRecordingStopped;
-        device.StartRecording();
+        // A device that fails to start is released here, so a failed open leaves no handle behind.
+        try { device.StartRecording(); }
+        catch { CloseDevice(device); throw; }
         // Seeding the timestamp here means a freshly opened device is not judged stale before its
         // first 50 ms buffer arrives.
         Interlocked.Exchange(ref _lastDataTicks, DateTime.UtcNow.Ticks);
@@ -227,7 +229,7 @@ public sealed class AudioRecorder : IDisposable
         WaveInEvent? fresh = null;
         // Opened outside the lock, so the returned handle is already recording and firing
         // OnDataAvailable into the shared sink before it is installed; that sink write is still
-        // gated by _recording.
+        // gated by _pcm.
         try { fresh = OpenDeviceNoLock(); }
         catch (Exception ex)
         {
@@ -335,8 +337,9 @@ public sealed class AudioRecorder : IDisposable
         lock (_gate)
         {
             // _pcm is null between recordings in pre-warm mode and after Cancel, so buffers
-            // arriving then are discarded.
-            if (!_recording || _pcm == null) return;
+            // arriving then are discarded. While StopAsync waits it is still set, so the
+            // recording's flushed or late final buffers are kept.
+            if (_pcm == null) return;
             _pcm.Write(e.Buffer, 0, e.BytesRecorded);
         }
     }
@@ -366,8 +369,8 @@ public sealed class AudioRecorder : IDisposable
             // A second StopAsync for the same recording must produce
             // nothing, not a duplicate capture.
             if (!_recording) return null;
-            // Cleared under the lock before any await, so OnDataAvailable stops appending and a
-            // concurrent second StopAsync returns null.
+            // Cleared under the lock before any await, so a concurrent second StopAsync returns
+            // null; OnDataAvailable keeps appending the tail until the finally block drops _pcm.
             _recording = false;
             _autoStop?.Dispose();
             _autoStop = null;

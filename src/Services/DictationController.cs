@@ -581,8 +581,9 @@ public sealed class DictationController
                 return;
 
             case "type_clipboard_delayed":
-                // Countdown, then type the clipboard via Unicode keystrokes.
-                await RunTypeClipboardDelayed(Math.Clamp(r.DelaySec, 0, 60));
+                // Countdown, then type the clipboard via Unicode keystrokes. Esc during the
+                // countdown cancels the typing along with the processing.
+                await RunTypeClipboardDelayed(Math.Clamp(r.DelaySec, 0, 60), _processingCts!.Token);
                 return;
 
             case "tts_speak":
@@ -670,7 +671,7 @@ public sealed class DictationController
                         r.Action, effectiveOutput, effectiveOutput != r.Output ? " (client-override from " + r.Output + ")" : "", r.SourceName, r.Text.Length);
     }
 
-    public async Task RunTypeClipboardDelayed(int delaySec)
+    public async Task RunTypeClipboardDelayed(int delaySec, CancellationToken ct = default)
     {
         var text = await _injector.ReadOrRememberedClipboardTextAsync();
         if (string.IsNullOrEmpty(text))
@@ -690,7 +691,7 @@ public sealed class DictationController
         }
         // Seconds become milliseconds here: 5 s gives 5000 ms. Uppercase is always skipped on this
         // path regardless of the UseVkForLetters setting.
-        bool ok = await _injector.TypeUnicodeAsync(text, preDelayMs: delaySec * 1000, skipUppercase: true);
+        bool ok = await _injector.TypeUnicodeAsync(text, preDelayMs: delaySec * 1000, skipUppercase: true, ct);
         if (!ok)
             Raise(Strings.Notify_TypingBlocked_Title,
                   Strings.Notify_TypingBlocked_Body, NotifyKind.Warning);

@@ -15,6 +15,10 @@ public sealed class ReadAloudService : IDisposable
     /// and each new speak replaces it.
     /// </summary>
     private global::Windows.Media.Playback.MediaPlayer? _player;
+    /// <summary>Completes the awaiting local SpeakAsync; Stop() completes it too.</summary>
+    private TaskCompletionSource<bool>? _playback;
+    /// <summary>Bumped by every Stop(); a playback prepared under an older number is dropped.</summary>
+    private int _generation;
     private bool _disposed;
 
 
@@ -50,6 +54,7 @@ public sealed class ReadAloudService : IDisposable
         // Stop the previous playback first so switching from a long clipboard read-back
         // to a fresh card TTS cuts over instantly instead of waiting for the tail.
         Stop();
+        int generation = _generation;
         // LastSource is set even when synthesis fails later, so it records the last request, not
         // the last successful playback.
         LastSource = source;
@@ -63,14 +68,14 @@ public sealed class ReadAloudService : IDisposable
         if (!string.IsNullOrEmpty(engine) && engine != "local" && ServerSynthesize != null)
         {
             Serilog.Log.Information("ReadAloud: routing to server engine {Engine}", engine);
-            // The awaited server call can be slow; if another SpeakAsync starts meanwhile, both
-            // may end up playing, since Stop() already ran for this call.
+            // The awaited server call can be slow; a Stop() or another SpeakAsync meanwhile bumps
+            // the generation, and PlayBytes then drops this audio instead of playing it.
             var bytes = await ServerSynthesize(text, clampedRate, voiceHint).ConfigureAwait(false);
             if (bytes is { Length: > 0 })
             {
                 // PlayBytes is async void, so this returns as soon as Play() is scheduled, not
                 // when the audio ends, unlike the local path which awaits the end.
-                PlayBytes(bytes, engine, text.Length, clampedRate);
+                PlayBytes(bytes, engine, text.Length, clampedRate, generation);
                 return;
             }
             Serilog.Log.Information("ReadAloud: server engine {Engine} returned no audio, falling back to local", engine);
@@ -92,6 +97,8 @@ public sealed class ReadAloudService : IDisposable
             // Stop() already cleared it.
             return;
         }
+        // Stopped or superseded while synthesising: nothing is played.
+        if (generation != _generation) { stream.Dispose(); return; }
 
         var player = new global::Windows.Media.Playback.MediaPlayer();
         // Pass the synth's ContentType so the player knows the format rather than guessing.
@@ -108,11 +115,12 @@ public sealed class ReadAloudService : IDisposable
 
         // Hook the end events *before* Play() so a sub-second utterance can't race us.
         var tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        _playback = tcs;
         void OnEnd(global::Windows.Media.Playback.MediaPlayer s, object e)
         {
             Log.Information("ReadAloud: media ended");
-            // Stop() disposing the player does not raise MediaEnded, so a SpeakAsync awaiting tcs
-            // may stay pending after Stop() unless one of these events fires.
+            // Stop() disposing the player does not raise MediaEnded, so Stop() completes tcs
+            // itself through _playback.
             Cleanup();
         }
         void OnFail(global::Windows.Media.Playback.MediaPlayer s, global::Windows.Media.Playback.MediaPlayerFailedEventArgs e)
@@ -138,7 +146,7 @@ public sealed class ReadAloudService : IDisposable
         IsSpeaking = true;
         SpeakingChanged?.Invoke(true);
         player.Play();
-        // Completes only on MediaEnded or MediaFailed, not on Stop().
+        // Completes on MediaEnded, MediaFailed or Stop().
         await tcs.Task.ConfigureAwait(false);
     }
 
@@ -147,7 +155,7 @@ public sealed class ReadAloudService : IDisposable
     /// Windows.Media.Playback.MediaPlayer. Hooks the end events
     /// before Play() for the same race-free reason as the local path above.
     /// </summary>
-    private async void PlayBytes(byte[] bytes, string engine, int chars, double rate)
+    private async void PlayBytes(byte[] bytes, string engine, int chars, double rate, int generation)
     {
         try
         {
@@ -164,6 +172,8 @@ public sealed class ReadAloudService : IDisposable
             // The writer leaves the position at the end; without rewinding the player would see no
             // data.
             stream.Seek(0);
+            // Stopped or superseded while buffering: this audio is dropped.
+            if (generation != _generation) { stream.Dispose(); return; }
 
             var player = new global::Windows.Media.Playback.MediaPlayer();
             // The content type is fixed, so the server must return MP3.
@@ -213,6 +223,9 @@ public sealed class ReadAloudService : IDisposable
     public void Stop()
     {
         if (_disposed) return;
+        _generation++;
+        _playback?.TrySetResult(true);
+        _playback = null;
         var player = _player;
         if (player == null) return;
         try { player.Pause(); }

@@ -82,7 +82,8 @@ public static partial class SmoothScroll
             };
             _states[sv] = state;
 
-            sv.Unloaded += (_, _) =>
+            RoutedEventHandler? onUnloaded = null;
+            onUnloaded = (_, _) =>
             {
                 if (state.Tick is not null)
                 {
@@ -92,7 +93,10 @@ public static partial class SmoothScroll
                     state.Tick = null;
                 }
                 _states.Remove(sv);
+                // Detached with its state, so reload cycles don't pile up handlers.
+                sv.Unloaded -= onUnloaded;
             };
+            sv.Unloaded += onUnloaded;
         }
 
         // 애니메이션 중이 아니면(외부 스크롤 등) 즉시 Current/Target 재정렬.

@@ -39,8 +39,8 @@ public static class StartupManager
                 // This blocks on the async call; IsEnabled must stay synchronous for toggle setup.
                 var state = StartupTask.GetAsync(MsixTaskId).AsTask().GetAwaiter().GetResult().State;
                 // DisabledByUser and DisabledByPolicy both read as off, so the toggle shows off
-                // even when the user cannot turn it on from here.
-                return state == StartupTaskState.Enabled;
+                // even when the user cannot turn it on from here; EnabledByPolicy reads as on.
+                return state is StartupTaskState.Enabled or StartupTaskState.EnabledByPolicy;
             }
             catch (Exception ex)
             {
@@ -82,7 +82,7 @@ public static class StartupManager
                     // Failed so callers never report Enabled wrongly.
                     return result switch
                     {
-                        StartupTaskState.Enabled => StartupSetResult.Enabled,
+                        StartupTaskState.Enabled or StartupTaskState.EnabledByPolicy => StartupSetResult.Enabled,
                         StartupTaskState.DisabledByUser => StartupSetResult.BlockedByUser,
                         StartupTaskState.DisabledByPolicy => StartupSetResult.BlockedByPolicy,
                         _ => StartupSetResult.Failed,

@@ -133,11 +133,13 @@ public sealed class TextInjector
     /// skipUppercase: when true, lowercase ASCII letters go as virtual-key presses (for targets
     /// that ignore Unicode packets) and uppercase letters skip that path and go as Unicode, so no
     /// synthetic Shift is pressed; when false every character goes as a Unicode packet.
+    /// Cancelling <paramref name="ct"/> during the delay throws and types nothing.
     /// </summary>
-    public async Task<bool> TypeUnicodeAsync(string text, int preDelayMs, bool skipUppercase)
+    public async Task<bool> TypeUnicodeAsync(string text, int preDelayMs, bool skipUppercase,
+                                             CancellationToken ct = default)
     {
         LastFailure = InjectFailure.None;
-        if (preDelayMs > 0) await Task.Delay(preDelayMs);
+        if (preDelayMs > 0) await Task.Delay(preDelayMs, ct);
         var target = GetForegroundWindow();
         var inputs = new List<INPUT>(text.Length * 2);
         for (int i = 0; i < text.Length; i++)
