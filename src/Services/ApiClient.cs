@@ -322,14 +322,14 @@ public sealed class ApiClient : IDisposable
         try
         {
             using var form = new MultipartFormDataContent();
-            var doc = new ByteArrayContent(data);
-            doc.Headers.ContentType = new MediaTypeHeaderValue(mime);
-            form.Add(doc, "document", filename);
+            var file = new ByteArrayContent(data);
+            file.Headers.ContentType = new MediaTypeHeaderValue(mime);
+            form.Add(file, "document", filename);
             using var resp = await _http.PostAsync("/api?action=extract_document", form, ct).ConfigureAwait(false);
             var code = (int)resp.StatusCode;
             var body = await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
-            using var doc2 = TryParse(body);
-            var root = doc2?.RootElement;
+            using var doc = TryParse(body);
+            var root = doc?.RootElement;
             // Success needs "ok": true regardless of HTTP code; code is still carried into the
             // result both ways.
             if (root.HasValue && root.Value.TryGetProperty("ok", out var okEl) && okEl.ValueKind == JsonValueKind.True)
@@ -735,7 +735,7 @@ public sealed class ApiClient : IDisposable
                     ? vt.GetString() ?? "" : "";
             }
             var vocabMax = root.TryGetProperty("vocab_max", out var vx) && vx.ValueKind == JsonValueKind.Number
-                           && vx.TryGetInt32(out var v2) && v2 > 0 ? v2 : 1000;
+                           && vx.TryGetInt32(out var vm) && vm > 0 ? vm : 1000;
             return new StyleState(
                 Available: GetBool(root, "available"),
                 Max: max,
@@ -854,7 +854,7 @@ public sealed class ApiClient : IDisposable
                 resp.Content.Headers.ContentType?.MediaType ?? "?");
             // 422 = the account is on the local engine — an expected answer, not an error.
             // The caller reads this null back as "use the WinRT voice".
-            if (resp.StatusCode == System.Net.HttpStatusCode.UnprocessableEntity)
+            if (resp.StatusCode == HttpStatusCode.UnprocessableEntity)
             {
                 Log.Information("ApiClient.SynthesizeTts: HTTP 422 — account is on local engine, caller falls back to WinRT");
                 return null;
