@@ -448,11 +448,10 @@ public partial class WorkspaceWindow : Window, IWorkspaceContext
 
     private void Render()
     {
-        var sourceProcessed = _sourceProcessed;
-        SourceStroke.Stroke = sourceProcessed ? NeutralBrush : TargetBrush;
-        ResultStroke.Stroke = sourceProcessed ? TargetBrush : NeutralBrush;
-        SetSourceBtn.Opacity = sourceProcessed ? 0.5 : 1.0;
-        SetResultBtn.Opacity = sourceProcessed ? 1.0 : 0.5;
+        SourceStroke.Stroke = _sourceProcessed ? NeutralBrush : TargetBrush;
+        ResultStroke.Stroke = _sourceProcessed ? TargetBrush : NeutralBrush;
+        SetSourceBtn.Opacity = _sourceProcessed ? 0.5 : 1.0;
+        SetResultBtn.Opacity = _sourceProcessed ? 1.0 : 0.5;
 
         var hasResult = !string.IsNullOrEmpty(ResultBox.Text);
         ClearBtn.IsEnabled = hasResult;

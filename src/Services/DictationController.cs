@@ -636,13 +636,11 @@ public sealed class DictationController
                     Log.Information("Command: UIA Select-above-quote {Result} (outbound had FROZEN-BELOW)",
                                         selAbove ? "succeeded — paste will REPLACE the draft area" : "failed — fallback to insert_at_cursor (APPEND)");
                 }
+                var gotPasted = await InjectAsync(r.Text, flags);
+                if (!gotPasted)
                 {
-                    var gotPasted = await InjectAsync(r.Text, flags);
-                    if (!gotPasted)
-                    {
-                        ReportPasteBlocked(r.Text, GestureKind.Command);
-                        return;
-                    }
+                    ReportPasteBlocked(r.Text, GestureKind.Command);
+                    return;
                 }
                 break;
             }

@@ -119,33 +119,31 @@ public static partial class SmoothScroll
         {
             // Only one Tick is attached per viewer; later wheel events just move Target and the
             // running Tick follows it.
-            ScrollViewer sv2 = sv;
-            State state2 = state;
-            state2.Tick = (_, _) =>
+            state.Tick = (_, _) =>
             {
-                double rem = state2.Target - state2.Current;
+                double rem = state.Target - state.Current;
                 // Without a snap the geometric approach never reaches Target exactly and the
                 // handler would run forever.
                 if (Math.Abs(rem) < SnapEpsilonPx)
                 {
-                    state2.Current = state2.Target;
-                    sv2.ScrollToVerticalOffset(state2.Target);
+                    state.Current = state.Target;
+                    sv.ScrollToVerticalOffset(state.Target);
 
-                    if (state2.Tick is not null)
+                    if (state.Tick is not null)
                     {
-                        CompositionTarget.Rendering -= state2.Tick;
-                        state2.Tick = null;
+                        CompositionTarget.Rendering -= state.Tick;
+                        state.Tick = null;
                     }
                 }
                 else
                 {
                     // Each frame covers 18% of what remains: 100 px left moves 18 px, then 14.76
                     // px, and so on.
-                    state2.Current += rem * SmoothingFactor;
-                    sv2.ScrollToVerticalOffset(state2.Current);
+                    state.Current += rem * SmoothingFactor;
+                    sv.ScrollToVerticalOffset(state.Current);
                 }
             };
-            CompositionTarget.Rendering += state2.Tick;
+            CompositionTarget.Rendering += state.Tick;
         }
 
         // Marking handled keeps the viewer's own wheel scroll from jumping on top of the eased

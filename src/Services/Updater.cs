@@ -455,7 +455,7 @@ public sealed class Updater
     public static int CompareSemver(string a, string b)
     {
         int[] Parse(string v) =>
-            (v ?? "").Split('.').Select(p => int.TryParse(new string(p.TakeWhile(char.IsDigit).ToArray()), out int n) ? n : 0).ToArray().Concat(new[] { 0, 0, 0 }).Take(3).ToArray();
+            (v ?? "").Split('.').Select(p => int.TryParse(new string(p.TakeWhile(char.IsDigit).ToArray()), out int n) ? n : 0).Concat(new[] { 0, 0, 0 }).Take(3).ToArray();
         int[] pa = Parse(a);
         int[] pb = Parse(b);
         for (int i = 0; i < 3; i++)
