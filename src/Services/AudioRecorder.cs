@@ -293,7 +293,7 @@ public sealed class AudioRecorder : IDisposable
                     // _prewarmed=true and retries, so a transient failure
                     // (e.g. no endpoint while the user swaps one) recovers.
                     Log.Warning(ex, "AudioRecorder: pre-warm engage failed, watchdog will retry");
-                    // Cleanup clears _prewarmed' s companions (device, buffer, timers) but not the
+                    // Cleanup clears _prewarmed's companions (device, buffer, timers) but not the
                     // flag itself; it is set explicitly so the watchdog sees the intent and
                     // retries.
                     Cleanup(); // leaves _prewarmed=true; watchdog below

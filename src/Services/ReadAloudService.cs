@@ -67,7 +67,7 @@ public sealed class ReadAloudService : IDisposable
         // fall through to the local synthesiser rather than going silent.
         if (!string.IsNullOrEmpty(engine) && engine != "local" && ServerSynthesize != null)
         {
-            Serilog.Log.Information("ReadAloud: routing to server engine {Engine}", engine);
+            Log.Information("ReadAloud: routing to server engine {Engine}", engine);
             // The awaited server call can be slow; a Stop() or another SpeakAsync meanwhile bumps
             // the generation, and PlayBytes then drops this audio instead of playing it.
             var bytes = await ServerSynthesize(text, clampedRate, voiceHint).ConfigureAwait(false);
@@ -78,7 +78,7 @@ public sealed class ReadAloudService : IDisposable
                 PlayBytes(bytes, engine, text.Length, clampedRate, generation);
                 return;
             }
-            Serilog.Log.Information("ReadAloud: server engine {Engine} returned no audio, falling back to local", engine);
+            Log.Information("ReadAloud: server engine {Engine} returned no audio, falling back to local", engine);
         }
 
         var voice = PickVoice(text);
